@@ -79,7 +79,7 @@ namespace ZentaRex
             if (connection_thread != null)
             {
                 thread_state = ThreadState.Stoping;
-                while (thread_state == ThreadState.Stoped) ;
+                connection_thread.Join();
                 connection_thread = null;
             }
             if (connection_queue != null)
@@ -89,7 +89,9 @@ namespace ZentaRex
             }
             if (serial_port != null)
             {
-                if (serial_port.IsOpen) serial_port.Close();
+                // SerialPort raises DataReceived under a lock on its stream, and only while open, so
+                // closing under that lock never cuts a ReceivedHandler short.
+                if (serial_port.IsOpen) lock (serial_port.BaseStream) serial_port.Close();
                 serial_port = null;
             }
         }
@@ -230,7 +232,7 @@ namespace ZentaRex
                     {
                         // Skips the command plus the two-character marker. Example: command "ADDR"
                         // with payload "ADDR?:12" passes "12" as Read.
-                        request_active.handler.Invoke(data_str.Substring(request_active.command.Length + 2).Trim(), data_str.Contains("?:") ? AnswerType.Read :
+                        request_active.handler?.Invoke(data_str.Substring(request_active.command.Length + 2).Trim(), data_str.Contains("?:") ? AnswerType.Read :
                                                                                                                       data_str.Contains("=:") ? AnswerType.Write : AnswerType.Null);
                         // This ends the wait loop in ThreadProcedure.
                         request_active.state = SerialRequest.RequestState.Complete;
