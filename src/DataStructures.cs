@@ -14,8 +14,8 @@ namespace ZentaRex
         public string command { get; set; }
         public string arg { get; set; }
         /// <summary>
-        /// Counted in 10 ms polling steps by the sender thread, which decrements it in place. Zero
-        /// means the answer never came.
+        /// Counted in 10 ms polling steps by the sender thread, which decrements it in place. The
+        /// state turns Timeout when the count ran out before the answer came.
         /// </summary>
         public uint timeout { get; set; }
         public RequestState state { get; set; }

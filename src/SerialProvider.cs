@@ -45,7 +45,7 @@ namespace ZentaRex
 
         public bool Connect(string serial_name)
         {
-            connection_queue = new Queue();
+            connection_queue = Queue.Synchronized(new Queue());
             thread_state = ThreadState.Runing;
             connection_thread = new Thread(ThreadProcedure);
             connection_thread.Start();
@@ -70,6 +70,7 @@ namespace ZentaRex
             }
             catch (Exception)
             {
+                Disconnect();
                 return false;
             }
         }
@@ -108,7 +109,7 @@ namespace ZentaRex
                     // AnswerType.Null, after every request queued before it has been processed.
                     if (request.command == "NULL")
                     {
-                        request.handler.Invoke(null, AnswerType.Null);
+                        request.handler?.Invoke(null, AnswerType.Null);
                     }
                     else
                     {
@@ -118,7 +119,7 @@ namespace ZentaRex
                         string str = request.command + request.arg;
                         int str_lenght = str.Length;
                         int index = 0;
-                        byte[] str_buffer = new byte[100];
+                        byte[] str_buffer = new byte[str_lenght + 9];
                         str_buffer[index++] = 0xFC;
                         str_buffer[index++] = (byte)'R';
                         str_buffer[index++] = (byte)'E';
@@ -150,7 +151,7 @@ namespace ZentaRex
                                 Thread.Sleep(10);
                                 request.timeout--;
                             }
-                            if (request.timeout == 0)
+                            if (request.state == SerialRequest.RequestState.Runing)
                             {
                                 request.state = SerialRequest.RequestState.Timeout;
                                 // A timeout discards every pending request before ReceivedError is
@@ -228,14 +229,15 @@ namespace ZentaRex
                 case "ANS#":
                     // Answers not starting with the in-flight command are ignored, and the sender
                     // keeps waiting.
-                    if (request_active != null && data_str.StartsWith(request_active.command))
+                    SerialRequest request = request_active;
+                    if (request != null && data_str.StartsWith(request.command))
                     {
                         // Skips the command plus the two-character marker. Example: command "ADDR"
                         // with payload "ADDR?:12" passes "12" as Read.
-                        request_active.handler?.Invoke(data_str.Substring(request_active.command.Length + 2).Trim(), data_str.Contains("?:") ? AnswerType.Read :
-                                                                                                                      data_str.Contains("=:") ? AnswerType.Write : AnswerType.Null);
+                        request.handler?.Invoke(data_str.Substring(request.command.Length + 2).Trim(), data_str.Contains("?:") ? AnswerType.Read :
+                                                                                                        data_str.Contains("=:") ? AnswerType.Write : AnswerType.Null);
                         // This ends the wait loop in ThreadProcedure.
-                        request_active.state = SerialRequest.RequestState.Complete;
+                        request.state = SerialRequest.RequestState.Complete;
                     }
                     break;
                 case "EVE#":

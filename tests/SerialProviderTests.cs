@@ -78,6 +78,9 @@ public sealed class SerialProviderTests : IDisposable
         StartDevice();
         Add("SPEED", "=40");
         Assert.Equal("Write 40", Next(answers));
+        string value = new('7', 100);
+        Add("SPEED", "=" + value);
+        Assert.Equal("Write " + value, Next(answers));
     }
 
     [Fact]
@@ -96,6 +99,7 @@ public sealed class SerialProviderTests : IDisposable
     public void MarkerRunsAfterTheRequestsBeforeIt()
     {
         StartDevice();
+        provider.AddRequest(new SerialRequest("NULL", "", null));
         Add("LED", "=1");
         Add("NULL", "");
         Assert.Equal("Write 1", Next(answers));
