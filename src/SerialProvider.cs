@@ -25,9 +25,9 @@ namespace ZentaRex
         private ThreadState thread_state = ThreadState.Stoped;
         /// <summary>
         /// Receive parser state. rx_count stays -1 until both length bytes (indexes 5 and 6) have
-        /// arrived, and rx_5 holds the low byte meanwhile.
+        /// arrived, and rx_count_low holds the low byte meanwhile.
         /// </summary>
-        private static int rx_state = 0, rx_index = 0, rx_count = -1, rx_5 = 0;
+        private static int rx_state = 0, rx_index = 0, rx_count = -1, rx_count_low = 0;
         private SerialPort serial_port = null;
         private SerialRequest request_active = null;
 
@@ -192,15 +192,15 @@ namespace ZentaRex
                         }
                         break;
                     case 1:
-                        if (rx_index == 5) rx_5 = rx_byte_value;
-                        if (rx_index == 6) rx_count = (rx_byte_value << 8) | rx_5;
+                        if (rx_index == 5) rx_count_low = rx_byte_value;
+                        if (rx_index == 6) rx_count = (rx_byte_value << 8) | rx_count_low;
                         // A frame is the payload plus 9 bytes: start, 4-byte tag, 2 length bytes
                         // and 2 CRC bytes. A frame that would overflow the 1024-byte buffer is
                         // dropped and the parser looks for the next 0xFC. The largest payload
                         // accepted is 1015.
                         if (rx_count != -1 && rx_count + 9 > rx_buffer.Length)
                         {
-                            rx_index = 0; rx_state = 0; rx_count = -1; rx_5 = 0;
+                            rx_index = 0; rx_state = 0; rx_count = -1; rx_count_low = 0;
                             break;
                         }
                         rx_buffer[rx_index++] = (byte)rx_byte_value;
@@ -208,7 +208,7 @@ namespace ZentaRex
                         // State is reset before DataHandler so the next byte begins a new frame.
                         if (rx_count != -1 && rx_index == rx_count + 9)
                         {
-                            rx_index = 0; rx_state = 0; rx_count = -1; rx_5 = 0;
+                            rx_index = 0; rx_state = 0; rx_count = -1; rx_count_low = 0;
                             DataHandler(rx_buffer);
                         }
                         break;
