@@ -266,12 +266,11 @@ namespace ZentaRex
         /// </summary>
         private static ushort CalcCRC16(IList<byte> input, int start, int length)
         {
-            int j;
             int crc16 = 0xFFFF;
             for (int i = start; i < (start + length); i++)
             {
-                crc16 = (ushort)((ushort)(crc16 & 0xFF00) | (ushort)((ushort)(crc16 & 0xFF) ^ input[i]));
-                for (j = 0; j < 8; j++)
+                crc16 = (crc16 & 0xFF00) | ((crc16 & 0xFF) ^ input[i]);
+                for (int j = 0; j < 8; j++)
                 {
                     if ((crc16 & 0x01) > 0)
                     {
