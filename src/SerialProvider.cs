@@ -177,8 +177,8 @@ namespace ZentaRex
         private void ReceivedHandler(object sender, SerialDataReceivedEventArgs e)
         {
             int rx_byte_value;
-            int i = serial_port.BytesToRead;
-            for (int num_byte = 0; num_byte < i; num_byte++)
+            int bytes_to_read = serial_port.BytesToRead;
+            for (int num_byte = 0; num_byte < bytes_to_read; num_byte++)
             {
                 rx_byte_value = serial_port.ReadByte();
                 switch (rx_state)
@@ -222,9 +222,9 @@ namespace ZentaRex
         {
             // Tag is bytes 1–4. The payload starts at byte 7, with its length taken from bytes 5
             // and 6.
-            string str = Encoding.Default.GetString(data_buffer).Substring(1, 4);
+            string tag = Encoding.Default.GetString(data_buffer).Substring(1, 4);
             string data_str = Encoding.Default.GetString(data_buffer).Substring(7, ((data_buffer[6] << 8) | data_buffer[5]));
-            switch (str)
+            switch (tag)
             {
                 case "ANS#":
                     // Answers not starting with the in-flight command are ignored, and the sender
